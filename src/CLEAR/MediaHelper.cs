@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using TagLib;
+using File = System.IO.File;
 
 namespace CLEAR
 {
