@@ -167,14 +167,13 @@ namespace CLEAR
                     string silkHeader = new string(br.ReadChars(10));
                     if (silkHeader.Contains("#!SILK_V3"))
                     {
-                        fs.Seek(11, SeekOrigin.Begin);
+                        fs.Seek(10, SeekOrigin.Begin);
                         int frameDurationMilliseconds = 20;
                         int frameCount = 0;
                         while (fs.Position < fs.Length)
                         {
-                            // The frame length is a single byte, so each skip covers at most 255
-                            // bytes.
-                            int frameSize = br.ReadByte();
+                            // Each frame is led by its byte count, a 16-bit little-endian number.
+                            int frameSize = br.ReadInt16();
                             fs.Seek(frameSize, SeekOrigin.Current);
                             frameCount++;
                         }
