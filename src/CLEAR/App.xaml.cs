@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Windows;
 
 namespace CLEAR
@@ -13,6 +15,9 @@ namespace CLEAR
             Bluegrams.Application.PortableSettingsProvider.SettingsFileName = "CLEAR.config";
             Bluegrams.Application.PortableSettingsProvider.ApplyProvider(CLEAR.Properties.Settings.Default);
             Helper.LoadEmbeddedNativeDlls();
+            // TransItem keeps transcripts and summaries in these folders beside the app.
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audios", "Transcripts"));
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Audios", "Summary"));
             Application.Current.Exit += (_, __) =>
             {
                 // Deletes the extracted silk codec when the app exits.

@@ -55,6 +55,8 @@ namespace CLEAR
 
                     OnPropertyChanged("Transcription");
                     OnPropertyChanged("IsTranscribed");
+                    OnPropertyChanged("TranscribeCommandText");
+                    OnPropertyChanged("CanSummarize");
                 }
             }
         }
@@ -69,6 +71,7 @@ namespace CLEAR
                     summary = value;
                     OnPropertyChanged("Summary");
                     OnPropertyChanged("IsSummarized");
+                    OnPropertyChanged("SummarizeCommandText");
                 }
             }
         }
@@ -115,6 +118,7 @@ namespace CLEAR
                 {
                     summarizationInProgress = value;
                     OnPropertyChanged("SummarizationInProgress");
+                    OnPropertyChanged("SummarizeCommandText");
                 }
             }
         }

@@ -58,10 +58,13 @@ namespace Bluegrams.Application
             XElement root = Load();
             foreach (SettingsPropertyValue value in values)
             {
+                // A default, read or not, that was never set stays a default.
+                if (value.UsingDefaultValue || !(value.SerializedValue is string text))
+                    continue;
                 XElement stored = Find(root, value.Name);
                 if (stored == null)
                     root.Add(stored = new XElement("setting", new XAttribute("name", value.Name)));
-                stored.Value = value.SerializedValue as string ?? string.Empty;
+                stored.Value = text;
             }
             root.Save(SettingsPath);
         }
