@@ -32,7 +32,10 @@ static int read_file(const char *path, unsigned char **data, int *length)
 	*data = malloc(*length > 0 ? *length : 1);
 	size_t got = fread(*data, 1, *length, file);
 	fclose(file);
-	return got == (size_t)*length ? 0 : -1;
+	if (got == (size_t)*length)
+		return 0;
+	free(*data);
+	return -1;
 }
 
 /* Runs silkcodec.js on the input and reads what it wrote; 0 on success. */
