@@ -167,7 +167,7 @@ namespace CLEAR
                     string silkHeader = new string(br.ReadChars(10));
                     if (silkHeader.Contains("#!SILK_V3"))
                     {
-                        fs.Seek(10, SeekOrigin.Begin);
+                        fs.Seek(silkHeader.IndexOf("#!SILK_V3", StringComparison.Ordinal) + 9, SeekOrigin.Begin);
                         int frameDurationMilliseconds = 20;
                         int frameCount = 0;
                         while (fs.Position < fs.Length)

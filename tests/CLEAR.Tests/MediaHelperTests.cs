@@ -53,6 +53,9 @@ namespace CLEAR.Tests
 		public void GetMediaDuration_CountsTheSilkFramesAndIsZeroForAMissingFile()
 		{
 			Assert.Equal(TimeSpan.FromSeconds(3), MediaHelper.GetMediaDuration(Tone.SilkFile));
+			string withoutTencentByte = OutputPath(".silk");
+			File.WriteAllBytes(withoutTencentByte, File.ReadAllBytes(Tone.SilkFile)[1..]);
+			Assert.Equal(TimeSpan.FromSeconds(3), MediaHelper.GetMediaDuration(withoutTencentByte));
 			Assert.Equal(TimeSpan.Zero, MediaHelper.GetMediaDuration(OutputPath(".mp3")));
 		}
 	}
