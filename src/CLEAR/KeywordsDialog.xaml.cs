@@ -36,13 +36,14 @@ namespace CLEAR
         }
 
         /// <summary>
-        /// Merges into MainWindow.Keywords. Only texts not already present are added, so duplicates
-        /// in the grid are added once.
+        /// Makes MainWindow.Keywords the dialog's list, so deleted and edited keywords take effect.
+        /// Duplicates in the grid are added once.
         /// </summary>
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
 
+            MainWindow.Keywords.Clear();
             foreach (Keyword keyword in Keywords)
                 if (!MainWindow.Keywords.Contains(keyword.Text))
                     MainWindow.Keywords.Add(keyword.Text);
