@@ -108,7 +108,7 @@ namespace CLEAR
         }
         public bool IsSummarized => !string.IsNullOrEmpty(Summary);
         public bool CanSummarize => IsTranscribed;
-        public string SummarizeCommandText => IsSummarized ? "Re-summarize" : SummarizationInProgress ? "Cancel summarization" : "Summarize";
+        public string SummarizeCommandText => SummarizationInProgress ? "Cancel summarization" : IsSummarized ? "Re-summarize" : "Summarize";
         public bool SummarizationInProgress
         {
             get => summarizationInProgress;
