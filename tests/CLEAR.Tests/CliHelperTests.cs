@@ -13,12 +13,14 @@ namespace CLEAR.Tests
 	/// </summary>
 	public class CliHelperTests
 	{
-		private const string TimedLines = "printf 'Detected language en with probability 0.97\\n"
-			+ "[00:00.000 --> 00:01.500] hello\\n[00:01.500 --> 00:03.000] world\\n'";
+		private static readonly string TimedLinesFile = Path.Combine(AppContext.BaseDirectory, "the recognizer's timed lines.txt");
+		private static readonly string TimedLines = $"cat \"{TimedLinesFile}\"";
 
 		static CliHelperTests()
 		{
 			Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+			File.WriteAllText(TimedLinesFile, Lines("Detected language en with probability 0.97",
+				"[00:00.000 --> 00:01.500] hello", "[00:01.500 --> 00:03.000] world"));
 		}
 
 		private class Run
