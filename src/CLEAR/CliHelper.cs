@@ -76,6 +76,9 @@ namespace CLEAR
 			// every line is handled before ProcessExited.
 			await Task.Run(() => process.WaitForExit());
 			ProcessExited();
+			// Released once its result is read; StopProcess then finds no process to stop.
+			process.Dispose();
+			process = null;
 		}
 
 		public void StopProcess()
@@ -112,7 +115,8 @@ namespace CLEAR
 				catch (Exception ex)
 				{
 					string errorMessage = ("Error stopping process: " + ex.Message);
-					stdoutBuffer.AppendLine(errorMessage);
+					// Output lines may be arriving on a reader thread at the same time.
+					lock (stdoutBuffer) stdoutBuffer.AppendLine(errorMessage);
 					OnStdoutLineReceived?.Invoke(this, errorMessage);
 				}
 			}
@@ -122,7 +126,7 @@ namespace CLEAR
 		{
 			if (!string.IsNullOrEmpty(line))
 			{
-				stdoutBuffer.AppendLine(line);
+				lock (stdoutBuffer) stdoutBuffer.AppendLine(line);
 				OnStdoutLineReceived?.Invoke(this, line);
 				DetectTranscriptionOutput(line);
 			}

@@ -126,7 +126,7 @@ namespace CLEAR
 			}
 			catch
 			{
-				return 96.0;
+				return 1.0;
 			}
 		}
 

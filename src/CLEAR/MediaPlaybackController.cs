@@ -291,13 +291,15 @@ namespace CLEAR
             if (extension == ".silk")
             {
                 // SILK is converted to a temporary WAV for playback. If conversion fails, the
-                // original file is tried instead.
-                currentTempMediaFile = Path.ChangeExtension(Path.GetTempFileName(), ".wav");
-                bool transcoded = await MediaHelper.TranscodeSilkToWav(sourceFile, currentTempMediaFile);
+                // original file is tried instead. A newer request may replace currentTempMediaFile
+                // during the conversion, after releasing this one, so this request keeps its own.
+                string tempMediaFile = currentTempMediaFile = Path.ChangeExtension(Path.GetTempFileName(), ".wav");
+                bool transcoded = await MediaHelper.TranscodeSilkToWav(sourceFile, tempMediaFile);
                 if (transcoded)
-                    return currentTempMediaFile;
+                    return tempMediaFile;
 
-                CleanupTempMediaFile();
+                if (currentTempMediaFile == tempMediaFile)
+                    CleanupTempMediaFile();
                 return sourceFile;
             }
 
@@ -317,13 +319,15 @@ namespace CLEAR
         }
 
         /// <summary>
-        /// The temp file is handed to LazyFileDeletion rather than deleted immediately.
+        /// The temp file is handed to LazyFileDeletion rather than deleted immediately, with the
+        /// empty .tmp file that GetTempFileName made to reserve a SILK's .wav name.
         /// </summary>
         private void CleanupTempMediaFile()
         {
             if (!string.IsNullOrEmpty(currentTempMediaFile))
             {
                 LazyFileDeletion.AddFile(currentTempMediaFile);
+                LazyFileDeletion.AddFile(Path.ChangeExtension(currentTempMediaFile, ".tmp"));
                 currentTempMediaFile = string.Empty;
             }
         }

@@ -302,6 +302,7 @@ namespace CLEAR
         public async void TranscribeAudio()
         {
             string FileToTranscribe = FileName;
+            string previousTranscriptionFileName = TranscriptionFileName;
             CancellationRequested = false;
             lock (consoleBuffer)
             {
@@ -323,6 +324,7 @@ namespace CLEAR
                     // The result of transcoding is not checked; transcription starts on the .wav
                     // path whether or not it was written.
                     fileTranscoded = await MediaHelper.TranscodeSilkToWav(FileName, FileToTranscribe);
+                    if (CancellationRequested) return;
                 } else
                     fileTranscoded = Helper.GetFileSize(FileToTranscribe)>0;
             }
@@ -399,6 +401,13 @@ namespace CLEAR
                         string docFile = Path.ChangeExtension(TranscriptionFileName, ".doc");
                         File.WriteAllText(docFile, Transcription, Encoding.UTF8);
                     }
+                    // A transcript saved earlier under another language or probability goes, so
+                    // that the next start cannot find it before this one.
+                    if (!string.Equals(Path.GetFileNameWithoutExtension(previousTranscriptionFileName), Path.GetFileNameWithoutExtension(TranscriptionFileName), StringComparison.OrdinalIgnoreCase))
+                    {
+                        LazyFileDeletion.AddFile(Path.ChangeExtension(previousTranscriptionFileName, ".txt"));
+                        LazyFileDeletion.AddFile(Path.ChangeExtension(previousTranscriptionFileName, ".doc"));
+                    }
                     State = "transcribed";
                     if (Properties.Settings.Default.UseSummarization)
                     {
@@ -415,12 +424,14 @@ namespace CLEAR
                 }
                 else
                 {
+                    TranscriptingInProgress = false;
                     State = "completed";
                     OnCompleted?.Invoke(this, true);
                 }
-                // The temp .wav is removed later, not now. With a non-.silk file TempFileName
-                // stays empty.
+                // The temp .wav, and the .tmp that reserved its name, are removed later, not now.
+                // With a non-.silk file TempFileName stays empty.
                 LazyFileDeletion.AddFile(TempFileName);
+                LazyFileDeletion.AddFile(Path.ChangeExtension(TempFileName, ".tmp"));
                 CleanWhisperOutput();
                 // This runs after summarization has been awaited, so it can overwrite the Progress
                 // that summarization left.
@@ -451,17 +462,20 @@ namespace CLEAR
 
         public void CancelTranscription()
         {
-            if (TranscriptingInProgress && cliHelper != null)
+            if (TranscriptingInProgress)
             {
                 // The flag is set before StopProcess so the error raised by killing the process is
-                // ignored by the OnError handler.
+                // ignored by the OnError handler, and so that a run still transcoding to .wav
+                // stops there.
                 CancellationRequested = true;
-                cliHelper.StopProcess();
+                cliHelper?.StopProcess();
                 Progress = 0;
+                IsIndeterminate = false;
                 TranscriptingInProgress = false;
                 State = "canceled";
                 OnCompleted?.Invoke(this, false);
                 LazyFileDeletion.AddFile(TempFileName);
+                LazyFileDeletion.AddFile(Path.ChangeExtension(TempFileName, ".tmp"));
                 CleanWhisperOutput();
             }
         }
@@ -599,6 +613,7 @@ namespace CLEAR
             State = "error";
             TranscriptingInProgress = false;
             LazyFileDeletion.AddFile(TempFileName);
+            LazyFileDeletion.AddFile(Path.ChangeExtension(TempFileName, ".tmp"));
             CleanWhisperOutput();
             OnCompleted?.Invoke(this, false);
         }
@@ -663,11 +678,11 @@ namespace CLEAR
         /// <summary>
         /// Rebuilds the keyword match table from scratch. Matches are literal and case-insensitive,
         /// and a keyword found inside a longer word counts too. Overlapping keywords each get their
-        /// own entries.
+        /// own entries. Without a transcript, the matches of an earlier one are dropped.
         /// </summary>
         public void ProcessKeywords()
         {
-            if (!IsTranscribed) return;
+            if (!IsTranscribed && KeywordPositions == null) return;
             KeywordPositions = new Dictionary<string, List<(int Start, int Length)>>();
             FoundKeywordsNumber = 0;
             FoundKeywords = string.Empty;
@@ -776,6 +791,9 @@ namespace CLEAR
                     {
                         foreach (var pos in lineKeywordPositions)
                         {
+                            // A match that starts inside an earlier, overlapping one is skipped,
+                            // so that no text is shown twice.
+                            if (pos.Start < lineStart + indexInLine) continue;
                             if (pos.Start > lineStart + indexInLine)
                             {
                                 string beforeKeyword = Transcription.Substring(lineStart + indexInLine, pos.Start - (lineStart + indexInLine));
@@ -787,8 +805,6 @@ namespace CLEAR
                                 Background = Brushes.Yellow,
                                 Tag = timeStamp
                             });
-                            // Overlapping matches can move indexInLine backwards, so the text
-                            // between them can be emitted twice.
                             indexInLine = pos.Start + pos.Length - lineStart;
                         }
                         if (indexInLine < lineLength)
@@ -802,10 +818,11 @@ namespace CLEAR
                         paragraph.Inlines.Add(new Run(line) { Tag = timeStamp });
                     }
                     paragraph.Inlines.Add(new LineBreak());
-                    // Offsets assume every line ended with Environment.NewLine ("\r\n", 2 chars).
-                    // With "\n" endings each line's start drifts by one, so match positions stop
-                    // lining up with their lines.
-                    currentPosition += lineLength + Environment.NewLine.Length;
+                    // The line's own ending is skipped, "\r\n", "\n" or "\r" as ReadLine takes it,
+                    // so match positions keep lining up with their lines.
+                    currentPosition += lineLength;
+                    if (currentPosition < Transcription.Length && Transcription[currentPosition] == '\r') currentPosition++;
+                    if (currentPosition < Transcription.Length && Transcription[currentPosition] == '\n') currentPosition++;
                 }
             }
             return document;
