@@ -172,8 +172,10 @@ namespace CLEAR
                         int frameCount = 0;
                         while (fs.Position < fs.Length)
                         {
-                            // Each frame is led by its byte count, a 16-bit little-endian number.
+                            // Each frame is led by its byte count, a 16-bit little-endian number. A
+                            // count of -1 ends the file, as the SILK SDK's encoder writes it.
                             int frameSize = br.ReadInt16();
+                            if (frameSize < 0) break;
                             fs.Seek(frameSize, SeekOrigin.Current);
                             frameCount++;
                         }

@@ -56,6 +56,9 @@ namespace CLEAR.Tests
 			string withoutTencentByte = OutputPath(".silk");
 			File.WriteAllBytes(withoutTencentByte, File.ReadAllBytes(Tone.SilkFile)[1..]);
 			Assert.Equal(TimeSpan.FromSeconds(3), MediaHelper.GetMediaDuration(withoutTencentByte));
+			string endedByMinusOne = OutputPath(".silk");
+			File.WriteAllBytes(endedByMinusOne, [.. File.ReadAllBytes(withoutTencentByte), 0xFF, 0xFF]);
+			Assert.Equal(TimeSpan.FromSeconds(3), MediaHelper.GetMediaDuration(endedByMinusOne));
 			Assert.Equal(TimeSpan.Zero, MediaHelper.GetMediaDuration(OutputPath(".mp3")));
 		}
 	}
