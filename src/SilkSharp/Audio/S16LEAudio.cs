@@ -27,7 +27,10 @@ namespace SilkSharp.Audio
 			_loss = loss;
 			using FileStream fs = File.OpenRead(path);
 			_data = new Byte[fs.Length];
-			fs.Read(_data, 0, _data.Length);
+			// A read may return fewer bytes than asked for, so it goes on until the file is in.
+			int offset = 0, count;
+			while (offset < _data.Length && (count = fs.Read(_data, offset, _data.Length - offset)) > 0)
+				offset += count;
 		}
 
 		/// <summary>
