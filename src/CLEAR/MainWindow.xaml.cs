@@ -62,7 +62,7 @@ namespace CLEAR
         private void Transcribe_Click(object sender, RoutedEventArgs e)
         {
             TransItem item = (TransItem)((FrameworkElement)sender).DataContext;
-            if (item.TranscriptingInProgress)
+            if (item.TranscriptionInProgress)
                 item.CancelTranscription();
             else
                 item.TranscribeAudio();
@@ -89,7 +89,7 @@ namespace CLEAR
         private void TranscribeNext()
         {
             transcribeAllItem = Items.FirstOrDefault(item => item.State != "completed"
-                && !item.TranscriptingInProgress && !item.SummarizationInProgress);
+                && !item.TranscriptionInProgress && !item.SummarizationInProgress);
             transcribeAllItem?.TranscribeAudio();
         }
 

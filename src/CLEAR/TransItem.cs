@@ -36,7 +36,7 @@ namespace CLEAR
         private string summary = string.Empty;
         public string SummaryFileName { get; set; } = string.Empty;
         private double progress = 0;
-        private bool transcriptingInProgress = false;
+        private bool transcriptionInProgress = false;
         private bool summarizationInProgress = false;
         public TimeSpan Duration { get; set; } = TimeSpan.Zero;
 
@@ -91,17 +91,17 @@ namespace CLEAR
 
         public event EventHandler<bool> OnCompleted;
         private CliHelper cliHelper;
-        public string TranscribeCommandText => TranscriptingInProgress ? "Cancel transcription" : IsTranscribed ? "Re-transcribe" : "Transcribe";
+        public string TranscribeCommandText => TranscriptionInProgress ? "Cancel transcription" : IsTranscribed ? "Re-transcribe" : "Transcribe";
         public bool IsTranscribed => !string.IsNullOrEmpty(Transcription);
-        public bool TranscriptingInProgress
+        public bool TranscriptionInProgress
         {
-            get => transcriptingInProgress;
+            get => transcriptionInProgress;
             set
             {
-                if (transcriptingInProgress != value)
+                if (transcriptionInProgress != value)
                 {
-                    transcriptingInProgress = value;
-                    OnPropertyChanged("TranscriptingInProgress");
+                    transcriptionInProgress = value;
+                    OnPropertyChanged("TranscriptionInProgress");
                     OnPropertyChanged("TranscribeCommandText");
                 }
             }
@@ -320,7 +320,7 @@ namespace CLEAR
                     Progress = 0;
                     State = "transcoding to wav";
                     IsIndeterminate = true;
-                    TranscriptingInProgress = true;
+                    TranscriptionInProgress = true;
                     // The result of transcoding is not checked; transcription starts on the .wav
                     // path whether or not it was written.
                     fileTranscoded = await MediaHelper.TranscodeSilkToWav(FileName, FileToTranscribe);
@@ -334,7 +334,7 @@ namespace CLEAR
             Progress = 0;
             State = "transcribing";
             IsIndeterminate = false;
-            TranscriptingInProgress = true;
+            TranscriptionInProgress = true;
             cliHelper = new CliHelper();
             cliHelper.OnStdoutLineReceived += (sender, line) =>
             {
@@ -391,7 +391,7 @@ namespace CLEAR
                 {
                     // This must be cleared before Summarize runs, so the two in-progress flags are
                     // never both set.
-                    TranscriptingInProgress = false;
+                    TranscriptionInProgress = false;
                     Transcription = transcription;
 
                     // The .doc copy is the same UTF-8 plain text with only the extension changed.
@@ -424,7 +424,7 @@ namespace CLEAR
                 }
                 else
                 {
-                    TranscriptingInProgress = false;
+                    TranscriptionInProgress = false;
                     State = "completed";
                     OnCompleted?.Invoke(this, true);
                 }
@@ -462,7 +462,7 @@ namespace CLEAR
 
         public void CancelTranscription()
         {
-            if (TranscriptingInProgress)
+            if (TranscriptionInProgress)
             {
                 // The flag is set before StopProcess so the error raised by killing the process is
                 // ignored by the OnError handler, and so that a run still transcoding to .wav
@@ -471,7 +471,7 @@ namespace CLEAR
                 cliHelper?.StopProcess();
                 Progress = 0;
                 IsIndeterminate = false;
-                TranscriptingInProgress = false;
+                TranscriptionInProgress = false;
                 State = "canceled";
                 OnCompleted?.Invoke(this, false);
                 LazyFileDeletion.AddFile(TempFileName);
@@ -611,7 +611,7 @@ namespace CLEAR
             Progress = 0;
             IsIndeterminate = false;
             State = "error";
-            TranscriptingInProgress = false;
+            TranscriptionInProgress = false;
             LazyFileDeletion.AddFile(TempFileName);
             LazyFileDeletion.AddFile(Path.ChangeExtension(TempFileName, ".tmp"));
             CleanWhisperOutput();
