@@ -7,7 +7,7 @@ using System.Windows.Input;
 namespace CLEAR
 {
     /// <summary>
-    /// Interaction logic for settingsdialog.xaml
+    /// Interaction logic for SettingsDialog.xaml
     /// </summary>
     public partial class SettingsDialog : Window
     {
