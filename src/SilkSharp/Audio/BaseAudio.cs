@@ -20,7 +20,7 @@ namespace SilkSharp.Audio
 		/// <summary>
 		/// Returns the stored array itself, so writes through the result change this audio's data.
 		/// </summary>
-		public static implicit operator Byte[](BaseAudio d) => d._data;
+		public static implicit operator Byte[](BaseAudio audio) => audio._data;
 		public AudioType Type { get { return _type; } }
 		/// <summary>
 		/// Routed through Clamp(0, 100); the constructors assign the field directly.

@@ -37,19 +37,19 @@ namespace SilkSharp.Audio
 		/// Assumes 2 bytes per sample. Example: 32000 bytes at 16000 Hz gives 1000 ms. A rate of 0
 		/// throws DivideByZeroException.
 		/// </summary>
-		public override long GetDuration() => ((long)_data.Length) / 2 * 1000 / ((long)_rate);
+		public override long GetDuration() => (long)_data.Length / 2 * 1000 / _rate;
 
 		public SilkAudio GetSilk(bool tencent)
 		{
 			// The API rate and the internal maximum rate both follow the audio's rate.
-			SilkEncoder d = new SilkEncoder
+			SilkEncoder encoder = new SilkEncoder
 			{
 				FS_API = _rate,
 				FS_MaxInternal = _rate,
 				Tencent = tencent,
 				Rate = _rate
 			};
-			return d.Encode(_data);
+			return encoder.Encode(_data);
 		}
 	}
 }
