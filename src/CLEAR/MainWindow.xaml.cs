@@ -14,7 +14,7 @@ namespace CLEAR
 {
     /// <summary>
     /// The list of audio files, with the selected one's transcript, summary, found keywords and
-    /// console text. Every job starts here.
+    /// console text.
     /// </summary>
     public partial class MainWindow : Window
     {
